@@ -157,7 +157,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             }
 
             var firstRun = state.FirstRunUtc;
-            if (firstRun == DateTime.MinValue)
+            if (firstRun == DateTime.MinValue || !File.Exists(LicenseStatePath))
             {
                 firstRun = DateTime.UtcNow;
                 state.FirstRunUtc = firstRun;

@@ -80,8 +80,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 }
                 else if (drop >= resampleBuf.Count)
                 {
+                    resampleReadPos -= resampleBuf.Count;
                     resampleBuf.Clear();
-                    resampleReadPos = 0;
                 }
             }
         }

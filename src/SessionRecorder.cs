@@ -447,6 +447,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             if (source == null || (!useMp4 && avi == null) || (useMp4 && ffmpegStdin == null)) return;
             try
             {
+                // The HUD clock and people count are refreshed first, so each frame shows them as
+                // of that frame.
+                Func<string[]> burnIn = GetBurnInLines;
+                if (burnIn != null) burnIn();
                 // The element is measured again on every frame, so a frame can differ in size from
                 // the width and height taken at Start.
                 source.UpdateLayout();
