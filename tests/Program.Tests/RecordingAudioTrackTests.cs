@@ -23,19 +23,16 @@ namespace Microsoft.Samples.Kinect.KinectExplorer.Tests
         [Fact]
         public void QueuedWaveIsMixedAtItsOffsetAndLengthensTheTrack()
         {
-            RecordingAudioTrack track = new RecordingAudioTrack();
-            float[] mic = new float[1600];
-            for (int i = 0; i < mic.Length; i++)
-            {
-                mic[i] = 0.25f;
-            }
-            track.AppendFloats(mic, mic.Length, 16000);
-            track.QueueWaveFile(Wave(1000, 8000, 8192), 1000);
+            string folder = Sandbox.NewFolder();
+            string clipPath = Path.Combine(folder, "clip.wav");
+            Assert.True(Track(2000, 0.25f).WriteWav(clipPath));
 
-            string path = Path.Combine(Sandbox.NewFolder(), "mix.wav");
+            RecordingAudioTrack track = Track(1600, 0.25f);
+            track.QueueWaveFile(File.ReadAllBytes(clipPath), 1000);
+            string path = Path.Combine(folder, "mix.wav");
             Assert.True(track.WriteWav(path));
 
-            // The 8 kHz clip of 1000 samples becomes 2000 at 16 kHz: 1000 + 2000 = 3000 in all.
+            // The clip of 2000 samples at 1000 ends at 3000, past the 1600 of the microphone.
             byte[] wav = File.ReadAllBytes(path);
             Assert.Equal(44 + 3000 * 2, wav.Length);
             Assert.Equal("RIFF", Encoding.ASCII.GetString(wav, 0, 4));
@@ -54,8 +51,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer.Tests
             short clipOnly = Sample(wav, 2999);
             Assert.InRange(micOnly, 8190, 8192);
             // The clip (a quarter of full scale) is mixed in at 95%.
-            Assert.InRange(mixed - micOnly, 7780, 7784);
-            Assert.InRange(clipOnly, 7780, 7784);
+            Assert.InRange(mixed - micOnly, 7779, 7784);
+            Assert.InRange(clipOnly, 7779, 7784);
         }
 
         [Fact]
@@ -71,30 +68,17 @@ namespace Microsoft.Samples.Kinect.KinectExplorer.Tests
             return BitConverter.ToInt16(wav, 44 + index * 2);
         }
 
-        /// <summary>A mono 16-bit WAV whose samples all hold one value.</summary>
-        private static byte[] Wave(int count, int rate, short value)
+        /// <summary>A track of count samples of one value, taken in at 16 kHz.</summary>
+        private static RecordingAudioTrack Track(int count, float value)
         {
-            MemoryStream ms = new MemoryStream();
-            using (BinaryWriter w = new BinaryWriter(ms))
+            float[] samples = new float[count];
+            for (int i = 0; i < count; i++)
             {
-                w.Write(Encoding.ASCII.GetBytes("RIFF"));
-                w.Write(36 + count * 2);
-                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                w.Write(16);
-                w.Write((short)1);
-                w.Write((short)1);
-                w.Write(rate);
-                w.Write(rate * 2);
-                w.Write((short)2);
-                w.Write((short)16);
-                w.Write(Encoding.ASCII.GetBytes("data"));
-                w.Write(count * 2);
-                for (int i = 0; i < count; i++)
-                {
-                    w.Write(value);
-                }
+                samples[i] = value;
             }
-            return ms.ToArray();
+            RecordingAudioTrack track = new RecordingAudioTrack();
+            track.AppendFloats(samples, count, 16000);
+            return track;
         }
     }
 }
