@@ -32,7 +32,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 this.onSamples = onSamples;
                 enumerator = new MMDeviceEnumerator();
                 device = FindKinectCapture(enumerator)
-                    ?? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+                    ?? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
                 DeviceName = device.FriendlyName;
                 capture = new WasapiCapture(device);
                 format = capture.WaveFormat;
