@@ -201,7 +201,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 return;
             }
             checking = true;
-            Thread thread = new Thread(RunProbe) { IsBackground = true, Name = "NorteRel.CapturesProbe" };
+            Thread thread = new Thread(RunProbe) { IsBackground = true, Name = LicenseService.ProductId + ".CapturesProbe" };
             thread.Start();
         }
 
@@ -302,7 +302,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             {
                 png.Save(fs);
             }
-            Interlocked.Increment(ref cachedFileCount);
+            NotifyCaptureAdded();
             return path;
         }
 
