@@ -133,7 +133,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
         private void DrainLoop()
         {
             var buf = new byte[4096];
-            while (running)
+            // A thread that Stop gave up on leaves the flag and stream to the one Start made next.
+            while (running && drainThread == Thread.CurrentThread)
             {
                 // Read into a local because Stop may null the field concurrently.
                 var s = audioStream;
@@ -152,7 +153,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 }
             }
             // A read error also ends the loop and sets IsRunning to false.
-            running = false;
+            if (drainThread == Thread.CurrentThread) running = false;
         }
 
         private void OnBeamAngleChanged(object sender, BeamAngleChangedEventArgs e)

@@ -795,7 +795,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             {
                 if (e.Status == KinectStatus.Connected)
                 {
-                    KinectSensor = e.Sensor;
+                    // The same live setup as a sensor found at start or by the retry timer.
+                    OnSensorLive(e.Sensor);
                     SetStatus("Live · depth+SLS · IR PiP");
                 }
                 else
@@ -1067,7 +1068,13 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             {
                 reconnectAttempt++;
                 string tip = TipForReconnectStatus(probed);
-                SetStatus("No camera · retry " + reconnectAttempt + " · " + tip);
+                // Quiet, so a retry every 2 s stays out of the log, and held back in the watchdog's
+                // last 5 minutes, so its shutdown countdown stays on the status line.
+                if (!cameraWatchdogEnabled || !cameraMissingSinceUtc.HasValue
+                    || DateTime.UtcNow - cameraMissingSinceUtc.Value < CameraMissingShutdownAfter - TimeSpan.FromMinutes(5))
+                {
+                    SetStatusQuiet("No camera · retry " + reconnectAttempt + " · " + tip);
+                }
                 SetModeBadge("WAIT");
                 return;
             }

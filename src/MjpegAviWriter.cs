@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -17,6 +18,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
         private readonly long moviListPos;
         private readonly long avihFramesPos;
         private readonly long strhLengthPos;
+        // One idx1 entry per frame (offset from the "movi" fourcc, chunk size), written on
+        // Dispose, since the header sets AVIF_HASINDEX.
+        private readonly List<int> indexOffsets = new List<int>();
+        private readonly List<int> indexSizes = new List<int>();
         private int frameCount;
         private bool closed;
 
@@ -121,9 +126,11 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
         {
             if (closed || jpeg == null || jpeg.Length == 0) return;
 
+            indexOffsets.Add((int)(stream.Position - moviListPos - 4));
             WriteFourCC("00dc");
             // Pad to even
             var pad = (jpeg.Length & 1) != 0 ? 1 : 0;
+            indexSizes.Add(jpeg.Length + pad);
             writer.Write(jpeg.Length + pad);
             writer.Write(jpeg);
             if (pad != 0) writer.Write((byte)0);
@@ -142,6 +149,17 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 // The size counts from after the size field, so it includes the "movi" fourcc and
                 // all frame chunks.
                 PatchSizeAt(moviListPos, (int)(endMovi - moviListPos - 4));
+
+                // idx1 follows the movi list; every MJPEG frame is a key frame (AVIIF_KEYFRAME).
+                WriteFourCC("idx1");
+                writer.Write(indexOffsets.Count * 16);
+                for (int i = 0; i < indexOffsets.Count; i++)
+                {
+                    WriteFourCC("00dc");
+                    writer.Write(0x10);
+                    writer.Write(indexOffsets[i]);
+                    writer.Write(indexSizes[i]);
+                }
 
                 // Patch header frame counts
                 var endFile = stream.Position;

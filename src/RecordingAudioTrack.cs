@@ -285,7 +285,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                             for (int c = 0; c < channels; c++)
                             {
                                 int o = (f * channels + c) * 4;
-                                float s = BitConverter.ToSingle(dataBytes, o);
+                                // Format 1 is 32-bit integer PCM; format 3 is IEEE float.
+                                float s = audioFormat == 1
+                                    ? BitConverter.ToInt32(dataBytes, o) / 2147483648f
+                                    : BitConverter.ToSingle(dataBytes, o);
                                 sum += s;
                             }
                             monoFloat[f] = (float)(sum / channels);

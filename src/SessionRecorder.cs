@@ -451,16 +451,12 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 // of that frame.
                 Func<string[]> burnIn = GetBurnInLines;
                 if (burnIn != null) burnIn();
-                // The element is measured again on every frame, so a frame can differ in size from
-                // the width and height taken at Start.
+                // The element is laid out again on every frame, but each frame keeps the width and
+                // height taken at Start, which the AVI header and the ffmpeg stream were set up
+                // for: after a resize the frame is cropped or left blank at its edges.
                 source.UpdateLayout();
-                int w = Math.Max(2, (int)source.ActualWidth);
-                int h = Math.Max(2, (int)source.ActualHeight);
-                if ((w & 1) != 0) w -= 1;
-                if ((h & 1) != 0) h -= 1;
-                if (w < 2 || h < 2) return;
 
-                var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
+                var rtb = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
                 rtb.Render(source);
                 BitmapSource bmp = rtb;
                 var enc = new JpegBitmapEncoder { QualityLevel = 75 };

@@ -523,7 +523,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
         private void ReadLoop()
         {
             byte[] buf = new byte[4096];
-            while (running)
+            // A reader that Stop gave up on leaves the flag, stream and ring to the next capture.
+            while (running && readerThread == Thread.CurrentThread)
             {
                 // The stream is copied to a local so a concurrent cleanup that nulls the field
                 // does not cause a null dereference.
@@ -605,7 +606,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
 
             // Clearing the flag after a read error or end of stream lets IsRunning and
             // EnsureRunning see the stop and start again.
-            running = false;
+            if (readerThread == Thread.CurrentThread)
+            {
+                running = false;
+            }
         }
 
         private void ProcessFrame()
