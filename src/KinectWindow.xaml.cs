@@ -37,10 +37,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
         private readonly string drakeVoxSourceLabel;
         private readonly System.Timers.Timer ovilusTimer;
         private readonly SpectrumService spectrum = new SpectrumService();
-        private readonly float[] levelBuf = new float[64];
-        private readonly float[] peakBuf = new float[64];
-        private readonly float[] waveBuf = new float[256];
-        private readonly float[] waterfallRow = new float[64];
+        private readonly float[] levelBuf = new float[SpectrumService.BarCount];
+        private readonly float[] peakBuf = new float[SpectrumService.BarCount];
+        private readonly float[] waveBuf = new float[SpectrumService.WavePoints];
+        private readonly float[] waterfallRow = new float[SpectrumService.BarCount];
         private readonly DispatcherTimer spectrumUiTimer;
         private readonly DispatcherTimer recUiTimer;
         private readonly DispatcherTimer mediaWatchTimer;
@@ -1480,7 +1480,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             SpectrumCanvas.Children.Clear();
             string style = spectrum.StyleId;
 
-            const int bars = 64;
+            const int bars = SpectrumService.BarCount;
 
             if (style == "win98" || style == "wave")
             {
@@ -1525,7 +1525,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                     SpectrumCanvas.Children.Add(zero);
                 }
 
-                int np = 256;
+                int np = SpectrumService.WavePoints;
                 StreamGeometry geom = new StreamGeometry();
                 using (StreamGeometryContext gctx = geom.Open())
                 {
@@ -2878,7 +2878,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 {
                     sessionRecorder.Dispose();
                 }
-                sessionRecorder = new SessionRecorder(RootGrid, 15);
+                sessionRecorder = new SessionRecorder(RootGrid, SessionRecorder.DefaultFps);
                 sessionRecorder.GetBurnInLines = GetDepthBurnInLines;
                 // The PCM sink is hooked and the mic started before Start, so audio from the first
                 // frame can reach the recorder.
