@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Collections.Generic;
 using System.Management;
@@ -427,8 +426,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                     charging = (bs & BatteryChargeStatus.Charging) != 0 || (ac && pct < 100);
                 }
 
-                BitmapSource gauge = BatteryGauge.Create(pct, charging, 36);
-                BatteryGaugeImage.Source = gauge;
+                BatteryGaugeImage.Source = BatteryGauge.Create(pct, charging, 36);
                 BatteryGaugeImage.ToolTip = BatteryGauge.Tooltip(pct, charging, fakeBattery);
                 BatteryGaugeImage.Visibility = Visibility.Visible;
             }
@@ -617,8 +615,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                             KinectSensor.KinectSensors.StatusChanged += KinectsStatusChanged;
                             try
                             {
-                                string micSetup = WindowsMicSetup.ApplyKinectCommunicationsDefaults();
-                                Log(micSetup);
+                                Log(WindowsMicSetup.ApplyKinectCommunicationsDefaults());
                             }
                             catch (Exception micEx)
                             {
@@ -2275,22 +2272,21 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
 
         private void ApplyMirrorTransform()
         {
-            bool m = mirrorEnabled;
             if (DepthViewer != null)
             {
-                ((KinectViewer)DepthViewer).FlipHorizontally = m;
+                DepthViewer.FlipHorizontally = mirrorEnabled;
             }
             if (IrViewer != null)
             {
-                ((KinectViewer)IrViewer).FlipHorizontally = m;
+                IrViewer.FlipHorizontally = mirrorEnabled;
             }
             if (DepthSkeleton != null)
             {
-                ((KinectViewer)DepthSkeleton).FlipHorizontally = m;
+                DepthSkeleton.FlipHorizontally = mirrorEnabled;
             }
             if (IrSkeleton != null)
             {
-                ((KinectViewer)IrSkeleton).FlipHorizontally = m;
+                IrSkeleton.FlipHorizontally = mirrorEnabled;
             }
         }
 
@@ -3045,14 +3041,13 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
 
         private void ConfigureQuitDialogForLaunchMode()
         {
-            bool fromAutostart = launchedFromAutostart;
             if (QuitTitle != null)
             {
                 QuitTitle.Text = "Quit " + AppDisplayName + "?";
             }
             if (QuitDetail != null)
             {
-                QuitDetail.Text = fromAutostart
+                QuitDetail.Text = launchedFromAutostart
                     ? "Started at login. Choose Quit (app only) or Shutdown (power off)."
                     : "Close the field app. Windows stays on.";
             }
@@ -3062,11 +3057,11 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
             }
             if (QuitShutdownButton != null)
             {
-                QuitShutdownButton.Visibility = fromAutostart ? Visibility.Visible : Visibility.Collapsed;
+                QuitShutdownButton.Visibility = launchedFromAutostart ? Visibility.Visible : Visibility.Collapsed;
             }
             if (QuitAutostartHint != null)
             {
-                QuitAutostartHint.Visibility = fromAutostart ? Visibility.Visible : Visibility.Collapsed;
+                QuitAutostartHint.Visibility = launchedFromAutostart ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 

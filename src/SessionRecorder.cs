@@ -458,9 +458,8 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
 
                 var rtb = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
                 rtb.Render(source);
-                BitmapSource bmp = rtb;
                 var enc = new JpegBitmapEncoder { QualityLevel = 75 };
-                enc.Frames.Add(BitmapFrame.Create(bmp));
+                enc.Frames.Add(BitmapFrame.Create(rtb));
                 byte[] jpeg;
                 using (var ms = new MemoryStream())
                 {

@@ -202,8 +202,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
 
             try
             {
-                string note = WindowsMicSetup.ApplyKinectCommunicationsDefaults();
-                lastWindowsMicNote = note;
+                lastWindowsMicNote = WindowsMicSetup.ApplyKinectCommunicationsDefaults();
             }
             catch (Exception micEx)
             {

@@ -18,8 +18,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer.Tests
         /// <summary>Call before the first use of the program's data folder.</summary>
         public static void Enter()
         {
-            string root = Root;
-            if (!LicenseService.LicenseDirectory.StartsWith(root, StringComparison.Ordinal))
+            if (!LicenseService.LicenseDirectory.StartsWith(Root, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("The program's data folder could not be moved for the tests");
             }
