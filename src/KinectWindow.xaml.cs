@@ -1526,7 +1526,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                 StreamGeometry geom = new StreamGeometry();
                 using (StreamGeometryContext gctx = geom.Open())
                 {
-                    bool first = false;
+                    bool figureStarted = false;
                     for (int i = 0; i < np; i++)
                     {
                         double x = (double)i / (np - 1) * w;
@@ -1543,10 +1543,10 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                         {
                             y = h - 1;
                         }
-                        if (!first)
+                        if (!figureStarted)
                         {
                             gctx.BeginFigure(new Point(x, y), false, false);
-                            first = true;
+                            figureStarted = true;
                         }
                         else
                         {

@@ -309,7 +309,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                     // Hz with 22050 frames gives 16000 samples.
                     int outLen = Math.Max(1, (int)((long)monoFloat.Length * TargetSampleRate / sampleRate));
                     mono16k = new short[outLen];
-                    double pos = (double)sampleRate / TargetSampleRate;
+                    double ratio = (double)sampleRate / TargetSampleRate;
                     double srcPos = 0;
                     for (int i = 0; i < outLen; i++)
                     {
@@ -321,7 +321,7 @@ namespace Microsoft.Samples.Kinect.KinectExplorer
                         double frac = srcPos - i0;
                         float v = (float)(monoFloat[i0] * (1.0 - frac) + monoFloat[i1] * frac);
                         mono16k[i] = FloatToShort(v);
-                        srcPos += pos;
+                        srcPos += ratio;
                     }
 
                     return true;
